@@ -80,7 +80,7 @@ namespace QAEppRegistrar
             var response = await SendCommandAsync(loginXml);
             
             var responseDoc = XDocument.Parse(response);
-            var result = responseDoc.Descendants("result").FirstOrDefault();
+            var result = responseDoc.Descendants().FirstOrDefault(x => x.Name.LocalName == "result");
             var code = result?.Attribute("code")?.Value;
             
             if (code == "1000")

@@ -476,7 +476,7 @@ public static class EppHelper
                 };
                 
                 // Check for reason if not available
-                var reasonElement = domainElement.Descendants()
+                var reasonElement = domainElement.Parent.Elements()
                     .FirstOrDefault(x => x.Name.LocalName == "reason");
                     
                 availability.Reason = reasonElement?.Value ?? "";

@@ -14,7 +14,7 @@ public static class EppUtils
     /// <returns>Result code or null if not found</returns>
     public static string? GetResultCode(XDocument response)
     {
-        var result = response.Descendants("result").FirstOrDefault();
+        var result = response.Descendants().FirstOrDefault(x => x.Name.LocalName == "result");
         return result?.Attribute("code")?.Value;
     }
     
@@ -25,7 +25,7 @@ public static class EppUtils
     /// <returns>Result message or null if not found</returns>
     public static string? GetResultMessage(XDocument response)
     {
-        var message = response.Descendants("msg").FirstOrDefault();
+        var message = response.Descendants().FirstOrDefault(x => x.Name.LocalName == "msg");
         return message?.Value;
     }
     
