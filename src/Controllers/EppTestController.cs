@@ -71,7 +71,7 @@ public class EppTestController : Controller
     [HttpPost]
     public Task<IActionResult> CheckDomains(EppTestViewModel model)
     {
-        var domains = model.MultipleDomains.Split(new[] { ',', '\n', '\r', ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+        var domains = (model.MultipleDomains ?? "").Split(new[] { ',', '\n', '\r', ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         return Send(model, () => client.CheckDomainsAsync(domains), DescribeCheck, domains.Select(d => Valid("Domain name", d)).ToArray());
     }
 
