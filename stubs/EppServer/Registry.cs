@@ -237,7 +237,7 @@ public class Registry
         var contact = new Contact
         {
             Id = id, Roid = $"C{++serial}-QA", Sponsor = session.ClientId, Creator = session.ClientId,
-            Created = DateTime.UtcNow, AuthCode = Value(create.Elements().FirstOrDefault(e => e.Name.LocalName == "authInfo"), "pw")
+            Created = DateTime.UtcNow, AuthCode = Value(Child(create, "authInfo"), "pw")
         };
         KeepFields(contact, create);
         contacts[id] = contact;
@@ -274,7 +274,7 @@ public class Registry
         if (contact.Sponsor != session.ClientId)
             return Reply(2201);
 
-        var change = update.Elements().FirstOrDefault(e => e.Name.LocalName == "chg");
+        var change = Child(update, "chg");
         if (change != null)
             KeepFields(contact, change);
         contact.Updated = DateTime.UtcNow;
@@ -305,7 +305,7 @@ public class Registry
         {
             Name = name, Roid = $"D{++serial}-QA", Sponsor = session.ClientId, Creator = session.ClientId,
             Registrant = Value(create, "registrant"), Created = DateTime.UtcNow,
-            AuthCode = Value(create.Elements().FirstOrDefault(e => e.Name.LocalName == "authInfo"), "pw"),
+            AuthCode = Value(Child(create, "authInfo"), "pw"),
             Contacts = ContactsOf(create),
             Nameservers = create.Descendants().Where(e => e.Name.LocalName == "hostObj").Select(e => e.Value).ToList(),
             QaItems = extension?.Descendants().Where(e => e.Name.LocalName == "kvlist" && e.Attribute("name")?.Value == "qa")
@@ -364,10 +364,9 @@ public class Registry
         if (domain.Sponsor != session.ClientId)
             return Reply(2201);
 
-        XElement Part(string name) => update.Elements().FirstOrDefault(e => e.Name.LocalName == name);
-        var add = Part("add");
-        var remove = Part("rem");
-        var registrant = Part("chg") is { } change && Value(change, "registrant") is { Length: > 0 } id ? id : null;
+        var add = Child(update, "add");
+        var remove = Child(update, "rem");
+        var registrant = Child(update, "chg") is { } change && Value(change, "registrant") is { Length: > 0 } id ? id : null;
         var added = add == null ? new() : ContactsOf(add);
         if (added.Any(c => !contacts.ContainsKey(c.Id)) || (registrant != null && !contacts.ContainsKey(registrant)))
             return Reply(2303);
@@ -507,9 +506,9 @@ public class Registry
         if (host.Sponsor != session.ClientId)
             return Reply(2201);
 
-        foreach (var removed in AddressesOf(update.Elements().FirstOrDefault(e => e.Name.LocalName == "rem")))
+        foreach (var removed in AddressesOf(Child(update, "rem")))
             host.Addresses.RemoveAll(a => a.Address == removed.Address);
-        host.Addresses.AddRange(AddressesOf(update.Elements().FirstOrDefault(e => e.Name.LocalName == "add")));
+        host.Addresses.AddRange(AddressesOf(Child(update, "add")));
         host.Updated = DateTime.UtcNow;
         return Reply(1000);
     }
@@ -629,7 +628,9 @@ public class Registry
     private static IEnumerable<XElement> Children(XElement parent, string localName) =>
         parent.Elements().Where(e => e.Name.LocalName == localName);
 
-    private static string Value(XElement parent, string localName) => parent == null ? null : Children(parent, localName).FirstOrDefault()?.Value;
+    private static XElement Child(XElement parent, string localName) => Children(parent, localName).FirstOrDefault();
+
+    private static string Value(XElement parent, string localName) => parent == null ? null : Child(parent, localName)?.Value;
 
     private static string Optional(string element, DateTime? time) => time == null ? "" : $"<{element}>{Time(time.Value)}</{element}>";
 
