@@ -555,7 +555,7 @@ namespace QAEppRegistrar
                                 <contact:voice>{Esc(contact.Phone)}</contact:voice>
                                 <contact:email>{Esc(contact.Email)}</contact:email>
                                 <contact:authInfo>
-                                    <contact:pw>Con-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}</contact:pw>
+                                    <contact:pw>Con-{EppHelper.GenerateStrongPassword()}</contact:pw>
                                 </contact:authInfo>
                             </contact:create>
                         </create>
@@ -776,8 +776,8 @@ namespace QAEppRegistrar
                         <update>
                             <domain:update xmlns:domain="urn:ietf:params:xml:ns:domain-1.0">
                                 <domain:name>{Esc(domainName)}</domain:name>
-                {remNs.ToString().TrimEnd()}
                 {addNs.ToString().TrimEnd()}
+                {remNs.ToString().TrimEnd()}
                             </domain:update>
                         </update>
                         <clTRID>{clTRID}</clTRID>
@@ -1065,12 +1065,12 @@ namespace QAEppRegistrar
                         <update>
                             <host:update xmlns:host="urn:ietf:params:xml:ns:host-1.0">
                                 <host:name>{Esc(hostname)}</host:name>
-                                <host:rem>
-                                    <host:addr ip="v4">{Esc(currentIpAddress)}</host:addr>
-                                </host:rem>
                                 <host:add>
                                     <host:addr ip="v4">{Esc(newIpAddress)}</host:addr>
                                 </host:add>
+                                <host:rem>
+                                    <host:addr ip="v4">{Esc(currentIpAddress)}</host:addr>
+                                </host:rem>
                             </host:update>
                         </update>
                         <clTRID>{clTRID}</clTRID>

@@ -39,6 +39,11 @@ public class Registry
 
     private static readonly string[] EligibilityTypes = { "Trade License", "ISP", "Individual", "Government", "Organization" };
 
+    /// <summary>
+    /// The order of an update's parts in the domain, contact and host schemas; a server that checks the schema refuses another
+    /// </summary>
+    private static readonly string[] UpdateOrder = { "name", "id", "add", "rem", "chg" };
+
     private static readonly Dictionary<int, string> ResultMessages = new()
     {
         [1000] = "Command completed successfully",
@@ -169,6 +174,8 @@ public class Registry
                 return Login(action);
             if (session.ClientId == null)
                 return Reply(2002);
+            if (action.Name.LocalName == "update" && !InSchemaOrder(target))
+                return Reply(2001);
 
             return (action.Name.LocalName, target?.Name.NamespaceName) switch
             {
@@ -624,6 +631,12 @@ public class Registry
         parent == null ? new() : Children(parent, "addr").Select(a => (a.Attribute("ip")?.Value ?? "v4", a.Value)).ToList();
 
     private static int Years(XElement command) => int.Parse(Value(command, "period") ?? "1", CultureInfo.InvariantCulture);
+
+    private static bool InSchemaOrder(XElement update)
+    {
+        var positions = update.Elements().Select(e => Array.IndexOf(UpdateOrder, e.Name.LocalName)).ToList();
+        return positions.SequenceEqual(positions.Order());
+    }
 
     private static IEnumerable<XElement> Children(XElement parent, string localName) =>
         parent.Elements().Where(e => e.Name.LocalName == localName);

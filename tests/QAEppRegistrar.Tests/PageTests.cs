@@ -67,6 +67,8 @@ public class PageTests(StandInFixture standIn)
         return form;
     }
 
+    private static string AuthCode(string results) => Regex.Match(results, ":pw>(.*)</").Groups[1].Value;
+
     private static decimal Balance(string results) =>
         decimal.Parse(Regex.Match(results, "<registrar:balance>(.*)</registrar:balance>").Groups[1].Value);
 
@@ -93,11 +95,18 @@ public class PageTests(StandInFixture standIn)
 
         form.NS2 = "ns2.life.qa";
         Assert.Contains("Code: 1000", await Press(page.UpdateNameservers, form));
+        using (var library = new EppClient("localhost", standIn.Server.Port, form.ClientId, form.Password) { CertificatePath = form.CertificatePath })
+        {
+            await library.ConnectAsync();
+            await library.LoginAsync();
+            var swap = await library.UpdateDomainNameserversAsync("life.qa", new List<string> { "ns3.life.qa" }, new List<string> { "ns1.life.qa" });
+            Assert.Equal("1000", EppUtils.GetResultCode(swap));
+        }
         form.ContactId = form.AdminContact = "life-2";
         Assert.Contains("Created contact: life-2", await Press(page.CreateContact, form));
         Assert.Contains("Code: 1000", await Press(page.UpdateContacts, form));
         var info = await Press(page.DomainInfo, form);
-        Assert.Contains("Nameservers: ns1.life.qa, ns2.life.qa", info);
+        Assert.Contains("Nameservers: ns2.life.qa, ns3.life.qa", info);
         Assert.Contains("""<domain:contact type="admin">life-2</domain:contact>""", info);
         Assert.Contains("""<kv:item key="eligibilityType">Individual</kv:item>""", info);
 
@@ -113,6 +122,9 @@ public class PageTests(StandInFixture standIn)
     public async Task ContactFromCreateToDelete()
     {
         var form = await ConnectWithContact(0, "contact-1");
+        var info = await Press(page.ContactInfo, form);
+        var created = DateTimeOffset.Parse(Regex.Match(info, "<contact:crDate>(.*)</").Groups[1].Value).ToUnixTimeSeconds();
+        Assert.All(new[] { created, created - 1 }, second => Assert.DoesNotContain($"{second}", AuthCode(info)));
         form.ContactCity = "Lusail";
         Assert.Contains("Code: 1000", await Press(page.UpdateContact, form));
         Assert.Contains("<contact:city>Lusail</contact:city>", await Press(page.ContactInfo, form));
@@ -149,7 +161,7 @@ public class PageTests(StandInFixture standIn)
         var form = await ConnectWithContact(0, "move-1");
         form.DomainName = "move.qa";
         Assert.Contains("Code: 1000", await Press(page.RegisterDomain, form));
-        var authCode = Regex.Match(await Press(page.DomainInfo, form), "<domain:pw>(.*)</domain:pw>").Groups[1].Value;
+        var authCode = AuthCode(await Press(page.DomainInfo, form));
 
         var gaining = Form(1);
         gaining.DomainName = "move.qa";
