@@ -62,7 +62,7 @@ namespace QAEppRegistrar
                 isConnected = true;
                 
                 // Read the greeting
-                var greeting = await ReadEppMessageAsync();
+                await ReadEppMessageAsync();
                 return true;
             }
             catch (Exception ex)
@@ -363,8 +363,7 @@ namespace QAEppRegistrar
         private async Task<string> SendCommandAsync(string command)
         {
             await WriteEppMessageAsync(command);
-            var response = await ReadEppMessageAsync();
-            return response;
+            return await ReadEppMessageAsync();
         }
 
         private async Task WriteEppMessageAsync(string message)
@@ -1208,7 +1207,7 @@ namespace QAEppRegistrar
             sslStream?.Close();
             sslStream?.Dispose();
             tcpClient?.Close();
-            tcpClient = null!;
+            tcpClient = null;
             isConnected = false;
             isLoggedIn = false;
         }

@@ -169,12 +169,12 @@ public class ContactUpdate
     /// <summary>
     /// The updated contact information
     /// </summary>
-    public ContactInfo NewContactInfo { get; set; } = null!;
+    public ContactInfo NewContactInfo { get; set; }
     
     /// <summary>
     /// The current contact information to compare against
     /// </summary>
-    public ContactInfo CurrentContactInfo { get; set; } = null!;
+    public ContactInfo CurrentContactInfo { get; set; }
 }
 
 /// <summary>
